@@ -66,7 +66,7 @@ namespace SYREVIK
                 }
                 else
                 {
-                    img.CvtColor(image, ColorConversion.RgbToGray);
+                    img.CvtColor(image, ColorConversion.BgrToGray);
                 }
                 img.Dispose();
 
@@ -92,7 +92,7 @@ namespace SYREVIK
                 if (img.NChannels == 1) {
                     img.Copy(image);
                 } else {
-                    img.CvtColor(image, ColorConversion.RgbToGray);
+                    img.CvtColor(image, ColorConversion.BgrToGray);
                 }
                 img.Dispose();
 

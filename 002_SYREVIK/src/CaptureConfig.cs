@@ -19,6 +19,7 @@ namespace SYREVIK
     /// </summary>
     public enum SourceImageType
     {
+        NONE = 0,
         RGB = 1,
         GRAY = 2,
         BINARY = 3,
@@ -28,7 +29,13 @@ namespace SYREVIK
         HSV = 7,
         R256 = 8,
         G256 = 9,
-        B256 = 10
+        B256 = 10,
+        TRS_R = R256,   // ExtraRGBMatchImageの確認先
+        TRS_G = G256,
+        TRS_B = B256,
+        ExtraR = 11,    // 追加画像の作成時ターゲット
+        ExtraG = 12,
+        ExtraB = 13
     }
 
 

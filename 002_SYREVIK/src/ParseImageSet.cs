@@ -57,6 +57,8 @@ namespace SYREVIK
                     return G;
                 case SourceImageType.B:
                     return B;
+                case SourceImageType.HSV:
+                    return HSV;
                     case SourceImageType.R256:
                     return R256;
                 case SourceImageType.G256:
