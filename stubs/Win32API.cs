@@ -56,54 +56,47 @@ namespace Win32API
 
         public static bool GetWindowRect(IntPtr hWnd, ref RECT rect)
         {
-            Control control = Find(hWnd);
-            if (control == null)
-            {
-                return false;
-            }
-            Rectangle bounds = (control.Parent == null) ? control.Bounds : control.Parent.RectangleToScreen(control.Bounds);
-            rect.Left = bounds.Left;
-            rect.Top = bounds.Top;
-            rect.Right = bounds.Right;
-            rect.Bottom = bounds.Bottom;
-            return true;
+            return GetRect(hWnd, ref rect, c => (c.Parent == null) ? c.Bounds : c.Parent.RectangleToScreen(c.Bounds));
         }
 
         public static bool GetClientRect(IntPtr hWnd, ref RECT rect)
+        {
+            return GetRect(hWnd, ref rect, c => new Rectangle(Point.Empty, c.ClientSize));
+        }
+
+        private static bool GetRect(IntPtr hWnd, ref RECT rect, Func<Control, Rectangle> bounds)
         {
             Control control = Find(hWnd);
             if (control == null)
             {
                 return false;
             }
-            rect.Left = 0;
-            rect.Top = 0;
-            rect.Right = control.ClientSize.Width;
-            rect.Bottom = control.ClientSize.Height;
+            Rectangle r = bounds(control);
+            rect.Left = r.Left;
+            rect.Top = r.Top;
+            rect.Right = r.Right;
+            rect.Bottom = r.Bottom;
             return true;
         }
 
         public static bool ClientToScreen(IntPtr hWnd, ref POINT point)
         {
-            Control control = Find(hWnd);
-            if (control == null)
-            {
-                return false;
-            }
-            Point p = control.PointToScreen(new Point(point.X, point.Y));
-            point.X = p.X;
-            point.Y = p.Y;
-            return true;
+            return MapPoint(hWnd, ref point, (c, p) => c.PointToScreen(p));
         }
 
         public static bool ScreenToClient(IntPtr hWnd, ref POINT point)
+        {
+            return MapPoint(hWnd, ref point, (c, p) => c.PointToClient(p));
+        }
+
+        private static bool MapPoint(IntPtr hWnd, ref POINT point, Func<Control, Point, Point> map)
         {
             Control control = Find(hWnd);
             if (control == null)
             {
                 return false;
             }
-            Point p = control.PointToClient(new Point(point.X, point.Y));
+            Point p = map(control, new Point(point.X, point.Y));
             point.X = p.X;
             point.Y = p.Y;
             return true;

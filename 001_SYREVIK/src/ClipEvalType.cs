@@ -8,7 +8,7 @@ namespace SYREVIK
         MatchImageMap = 1,          // 固定位置
         MatchImageMapIfColor = 2,   // 選択された色のみ
         MatchImageArea = 3,         // エリア内探索
-        ExtraRGBMatchImage = 4,     // エリア内探索 + R G B確認
+        ExtraRGBMatchImage = 4,     // 全体探索 + R G B確認
         GaugeLeftToRight = 5,
         GaugeRightToLeft = 6,
         GaugeLeftToRightWhite = 7,
