@@ -140,7 +140,7 @@ namespace OpenCvSharp
             roi = new CvRect(rect.X, rect.Y, Math.Max(0, Math.Min(rect.Width, Width - rect.X)), Math.Max(0, Math.Min(rect.Height, Height - rect.Y)));
         }
 
-        internal void CheckSize(IplImage dst, int dstChannels)
+        private void CheckSize(IplImage dst, int dstChannels)
         {
             if (dst.roi.Width != roi.Width || dst.roi.Height != roi.Height || dst.NChannels != dstChannels)
             {
@@ -148,13 +148,19 @@ namespace OpenCvSharp
             }
         }
 
-        public void Copy(IplImage dst)
+        /// <summary>Sets each pixel and channel of dst's ROI to value(x, y, channel), dst's ROI being of this one's size.</summary>
+        internal void Fill(IplImage dst, int dstChannels, Func<int, int, int, double> value)
         {
-            CheckSize(dst, NChannels);
+            CheckSize(dst, dstChannels);
             for (int y = 0; y < roi.Height; y++)
                 for (int x = 0; x < roi.Width; x++)
-                    for (int c = 0; c < NChannels; c++)
-                        dst.Set(x, y, c, Get(x, y, c));
+                    for (int c = 0; c < dstChannels; c++)
+                        dst.Set(x, y, c, value(x, y, c));
+        }
+
+        public void Copy(IplImage dst)
+        {
+            Fill(dst, NChannels, (x, y, c) => Get(x, y, c));
         }
 
         public void CvtColor(IplImage dst, ColorConversion code)
@@ -191,11 +197,7 @@ namespace OpenCvSharp
 
         public double Threshold(IplImage dst, double thresh, double maxValue, ThresholdType type)
         {
-            CheckSize(dst, NChannels);
-            for (int y = 0; y < roi.Height; y++)
-                for (int x = 0; x < roi.Width; x++)
-                    for (int c = 0; c < NChannels; c++)
-                        dst.Set(x, y, c, Get(x, y, c) > thresh ? maxValue : 0);
+            Fill(dst, NChannels, (x, y, c) => Get(x, y, c) > thresh ? maxValue : 0);
             return thresh;
         }
 
@@ -243,11 +245,8 @@ namespace OpenCvSharp
                 {
                     throw new ArgumentException("the image has no channel " + c);
                 }
-                CvRect roi = src.GetROI();
-                src.CheckSize(dsts[c], 1);
-                for (int y = 0; y < roi.Height; y++)
-                    for (int x = 0; x < roi.Width; x++)
-                        dsts[c].Set(x, y, 0, src.Get(x, y, c));
+                int channel = c;
+                src.Fill(dsts[c], 1, (x, y, _) => src.Get(x, y, channel));
             }
         }
 
