@@ -195,6 +195,11 @@ namespace OpenCvSharp
             }
         }
 
+        public void Zero()
+        {
+            Fill(this, NChannels, (x, y, c) => 0);
+        }
+
         public double Threshold(IplImage dst, double thresh, double maxValue, ThresholdType type)
         {
             Fill(dst, NChannels, (x, y, c) => Get(x, y, c) > thresh ? maxValue : 0);

@@ -106,6 +106,7 @@ namespace SYREVIK
         public void buildmask()
         {
             mask = new IplImage(image.Width, image.Height, BitDepth.U8, 1);
+            mask.Zero();
             CvScalar maskcolor = new CvScalar(255);
             for (int y = 0; y < image.Height; y++)
             {

@@ -34,14 +34,14 @@ namespace SYREVIK
 
         public void AddImage(int parentid, int id, ClipEvalType evaltype, string resource, SourceImageType target, int x, int y, int priority, double require)
         {
-            MatchImage image = new MatchImage(id, parentid, evaltype, resource, target, x, y, priority, require);
-            string tmp = Path.GetFileNameWithoutExtension(resource);
-            image.name = tmp.Substring(tmp.LastIndexOf(".") + 1);
-            this.imageSet[id] = image;
             if (evaltype == ClipEvalType.MatchImageArea)
             {
                 throw new System.ArgumentException("evaltype = " + evaltype.ToString(), "Denied ClipEvalType");
             }
+            MatchImage image = new MatchImage(id, parentid, evaltype, resource, target, x, y, priority, require);
+            string tmp = Path.GetFileNameWithoutExtension(resource);
+            image.name = tmp.Substring(tmp.LastIndexOf(".") + 1);
+            this.imageSet[id] = image;
             if (evaltype == ClipEvalType.ExtraRGBMatchImage)
             {
                 this.AddExtraImage(id, resource, require);
@@ -248,10 +248,10 @@ namespace SYREVIK
                         check = this.ratingGauge(target, match, new CvScalar(0), -1, 0);
                         break;
                     case ClipEvalType.GaugeRightToLeftWhite:
-                        check = this.ratingGauge(target, match, new CvScalar(255), 1, 0);
+                        check = this.ratingGauge(target, match, new CvScalar(255), -1, 0);
                         break;
                     case ClipEvalType.GaugeLeftToRightWhite:
-                        check = this.ratingGauge(target, match, new CvScalar(255), -1, 0);
+                        check = this.ratingGauge(target, match, new CvScalar(255), 1, 0);
                         break;
                     case ClipEvalType.GaugeTopToBottom:
                         check = this.ratingGauge(target, match, new CvScalar(0), 0, 1);
@@ -277,7 +277,7 @@ namespace SYREVIK
         private double ratingGauge(IplImage target, MatchImage match, CvScalar cntColor, int hAdd, int vAdd)
         {
             CvRect rc =target.GetROI();
-            int cnt = Math.Max(rc.Width, rc.Height);
+            int cnt = (hAdd != 0) ? rc.Width : rc.Height;
             int max = cnt;
             if(cnt == 0)
             {
@@ -471,6 +471,11 @@ namespace SYREVIK
                 imageSet[key].Dispose();
             }
             this.imageSet.Clear();
+            foreach(string key in extraImageSet.Keys)
+            {
+                extraImageSet[key].Dispose();
+            }
+            this.extraImageSet.Clear();
         }
 
 

@@ -78,6 +78,7 @@ namespace SYREVIK
             // キャプチャーエリア
             CvRect captureRect = new CvRect(0, 0, Math.Min(screenRect.Width, RGB.Width), Math.Min(screenRect.Height, RGB.Height));
             RGB.SetROI(captureRect);
+            master.SetROI(new CvRect(screenRect.X, screenRect.Y, captureRect.Width, captureRect.Height));
             master.Copy(RGB);
             {
 

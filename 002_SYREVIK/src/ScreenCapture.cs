@@ -436,7 +436,11 @@ namespace SYREVIK
                         case BaseType.WebBottomLeft:
                             {
                                 CvRect rect = new CvRect();
-                                SearchBasePosLeft(master, ref rect, false);
+                                bool ret = SearchBasePosLeft(master, ref rect, false);
+                                if (!ret)
+                                {
+                                    break;
+                                }
                                 captureRect.Left = rect.Left + captureConfig.offsetX;
                                 captureRect.Top = rect.Top + captureConfig.offsetY - captureConfig.Height;
                             }
@@ -549,6 +553,7 @@ namespace SYREVIK
                     {
                         Misc.Dispose(captureBmpGraphics);
                         Misc.Dispose(captureBmp);
+                        captureBmp = null;
                     }
                     captureBmp = new Bitmap(clientRect.Right, clientRect.Bottom, PixelFormat.Format32bppArgb);
                 }
@@ -564,6 +569,7 @@ namespace SYREVIK
                     new System.Drawing.Point(0, 0),
                     captureBmp.Size,
                     CopyPixelOperation.SourceCopy);
+                captureBmpGraphics.Dispose();
                 captureBmpGraphics = null;
             }
             catch (Exception e)
@@ -672,6 +678,7 @@ namespace SYREVIK
                     if (captureBmp != null)
                     {
                         captureBmp.Dispose();
+                        captureBmp = null;
                     }
                     captureBmp = new Bitmap((int)(clientRect.Right - clientRect.Left), (int)(clientRect.Bottom - clientRect.Top));
 
@@ -939,6 +946,7 @@ namespace SYREVIK
 
             Misc.Dispose(captureBmpGraphics);
             Misc.Dispose(captureBmp);
+            Misc.Dispose(images);
         }
 
     }

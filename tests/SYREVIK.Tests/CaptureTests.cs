@@ -110,6 +110,19 @@ namespace SYREVIK.Tests
         }
 
         [Fact]
+        public void CaptureScan_KeepsThePlaceWhenNoFrameIsFound()
+        {
+            Bitmap page = Pictures.Noise(100, 80, 17);   // no frame to find in it
+            CaptureConfig config = new CaptureConfig { Width = 100, Height = 80, baseType = BaseType.WebBottomLeft, searchStartX = 10, searchStartY = 60, offsetX = 4, offsetY = -4 };
+            using (ScreenCapture capture = Capture(Show(page), config))
+            {
+                capture.CaptureScan();
+                Assert.Equal(new[] { 0, 0 }, new[] { capture.TargetLeft, capture.TargetTop });
+                Pictures.AssertCaptured(page, capture.images);
+            }
+        }
+
+        [Fact]
         public void Capture_UnityTakesTheControlUnderTheSearchPoint()
         {
             Bitmap game = Pictures.Noise(100, 80, 12);

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
 using OpenCvSharp;
+using OpenCvSharp.Extensions;
 using SYREVIK;
 using Xunit;
 
@@ -29,6 +30,12 @@ namespace SYREVIK.Tests
             }
             Assert.Equal(new CvScalar(50, 100, 200), set.getImage(SourceImageType.RGB)[0, 0]);
             Assert.Equal(new CvScalar(14, 191, 200), set.getImage(SourceImageType.HSV)[0, 0]);
+
+            // a frame larger than the set: its top left part
+            Bitmap wide = new Bitmap(3, 2);
+            wide.SetPixel(0, 0, Color.FromArgb(200, 100, 50));
+            set.parseImage(wide.ToIplImage(), 100);
+            Assert.Equal(new CvScalar(50, 100, 200), set.RGB[0, 0]);
         }
 
         [Fact]
@@ -81,17 +88,17 @@ namespace SYREVIK.Tests
             }
         }
 
-        /// <summary>A bar of 50 pixels at (5, 5) on BINARY, filled with color for 30 from the side (dx, dy) reads from.</summary>
+        /// <summary>A bar of 50 pixels at (5, 5) on BINARY, filled with color for 30 from the side (dx, dy) reads from, in a region 55 pixels across.</summary>
         [Theory]
         [InlineData(ClipEvalType.GaugeLeftToRight, 0, 1, 0)]
         [InlineData(ClipEvalType.GaugeRightToLeft, 0, -1, 0)]
-        [InlineData(ClipEvalType.GaugeLeftToRightWhite, 255, -1, 0)]
-        [InlineData(ClipEvalType.GaugeRightToLeftWhite, 255, 1, 0)]
+        [InlineData(ClipEvalType.GaugeLeftToRightWhite, 255, 1, 0)]
+        [InlineData(ClipEvalType.GaugeRightToLeftWhite, 255, -1, 0)]
         [InlineData(ClipEvalType.GaugeTopToBottom, 0, 0, 1)]
         [InlineData(ClipEvalType.GaugeTopToBottomWhite, 255, 0, 1)]
         [InlineData(ClipEvalType.GaugeBottomToTop, 0, 0, -1)]
         [InlineData(ClipEvalType.GaugeBottomToTopWhite, 255, 0, -1)]
-        [InlineData(ClipEvalType.MatchImageMapIfColor, 255, 1, 0)]
+        [InlineData(ClipEvalType.MatchImageMapIfColor, 255, -1, 0)]
         public void Gauge_ReadsTheFill(ClipEvalType type, int color, int dx, int dy)
         {
             Bitmap frame = new Bitmap(60, 60);
@@ -101,7 +108,7 @@ namespace SYREVIK.Tests
                 int v = filled ? color : 255 - color;
                 frame.SetPixel(dx != 0 ? 5 + p : 5, dx != 0 ? 5 : 5 + p, Color.FromArgb(v, v, v));
             }
-            string bar = Pictures.Save(new Bitmap(dx != 0 ? 50 : 1, dx != 0 ? 1 : 50), "bar" + (dx != 0 ? "h" : "v"));
+            string bar = Pictures.Save(new Bitmap(dx != 0 ? 50 : 55, dx != 0 ? 55 : 50), "bar" + (dx != 0 ? "h" : "v"));
             using (MatchManager<int> manager = new MatchManager<int>())
             {
                 manager.SetRootId(1);
