@@ -308,7 +308,7 @@ namespace SYREVIK
                 x += hAdd;
                 y += vAdd;
             }
-            double check = ((double)max / (double)cnt);
+            double check = ((double)max / cnt);
             match.matchX = (hAdd != 0) ? (int)(check * 100) : max;
             match.matchY = (vAdd != 0) ? (int)(check * 100) : max;
 

@@ -64,7 +64,7 @@ namespace SYREVIK
             for (int i = 0; i < matchResult.Count(); i++)
             {
 				name = IdNameMap[matchResult[i].id];
-                text += ((i == 0) ? "." : ".") + parseID(name);
+                text += "." + parseID(name);
             }
             return text;
         }

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging; //PixelFormat
 using System.Drawing.Text;
@@ -188,7 +187,6 @@ namespace SYREVIK
         public bool Capture()
         {
 
-            Stopwatch sw = Stopwatch.StartNew();
             // 監視ウィンドウを設定するまでは何もしない
             if (hFirstWnd == IntPtr.Zero)
             {
@@ -322,8 +320,8 @@ namespace SYREVIK
                                 user32.RECT rect = new user32.RECT();
                                 user32.GetWindowRect(appWnd, ref rect);
                                 user32.POINT point = new user32.POINT();
-                                point.X = (int)rect.Left;
-                                point.Y = (int)rect.Top;
+                                point.X = rect.Left;
+                                point.Y = rect.Top;
                                 user32.ScreenToClient(hWnd, ref point);
                                 captureRect.Left = point.X;
                                 captureRect.Top = point.Y;
@@ -353,7 +351,6 @@ namespace SYREVIK
         bool doScan = false;
         public void CaptureScan()
         {
-            Stopwatch sw = Stopwatch.StartNew();
             // 監視ウィンドウを設定するまでは何もしない
             if (!user32.IsWindow(hFirstWnd))
             {
@@ -615,7 +612,7 @@ namespace SYREVIK
                     Misc.Dispose(captureBmp);
 
 
-                    captureBmp = new Bitmap((int)(clientRect.Right - clientRect.Left), (int)(clientRect.Bottom - clientRect.Top), PixelFormat.Format32bppArgb);
+                    captureBmp = new Bitmap(clientRect.Right - clientRect.Left, clientRect.Bottom - clientRect.Top, PixelFormat.Format32bppArgb);
                 }
                 captureBmpGraphics = Graphics.FromImage(captureBmp);
 
@@ -680,7 +677,7 @@ namespace SYREVIK
                         captureBmp.Dispose();
                         captureBmp = null;
                     }
-                    captureBmp = new Bitmap((int)(clientRect.Right - clientRect.Left), (int)(clientRect.Bottom - clientRect.Top));
+                    captureBmp = new Bitmap(clientRect.Right - clientRect.Left, clientRect.Bottom - clientRect.Top);
 
 
 
@@ -745,7 +742,7 @@ namespace SYREVIK
                         captureBmp.Dispose();
                         captureBmp = null;
                     }
-                    captureBmp = new Bitmap((int)(clientRect.Right - clientRect.Left), (int)(clientRect.Bottom - clientRect.Top));
+                    captureBmp = new Bitmap(clientRect.Right - clientRect.Left, clientRect.Bottom - clientRect.Top);
                     captureBmpGraphics = Graphics.FromImage(captureBmp);
                 }
 
